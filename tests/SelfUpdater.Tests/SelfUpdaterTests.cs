@@ -56,21 +56,24 @@ namespace SelfUpdater.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(updateIni));
                 File.WriteAllLines(updateIni, pending);
             }
-            if (Directory.Exists(Path.Combine(runFolder, "Logs")))
-                Directory.Delete(Path.Combine(runFolder, "Logs"), true);
+            string              logs = Path.Combine(runFolder, "Logs");
+
+            if (Directory.Exists(logs))
+                Directory.Delete(logs, true);
 
             ProcessStartInfo    start = new ProcessStartInfo("mono", "SelfUpdater.exe") { WorkingDirectory = runFolder, UseShellExecute = false };
 
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             start.EnvironmentVariables["VECTOR_UPDATES_FOLDER"] = updatesFolder;
-            start.EnvironmentVariables.Remove("VECTOR_ASSET_MANAGEMENT_CLIENT_FOLDER");
             if (clientFolderSet)
                 start.EnvironmentVariables["VECTOR_ASSET_MANAGEMENT_CLIENT_FOLDER"] = clientFolder;
+            else
+                start.EnvironmentVariables.Remove("VECTOR_ASSET_MANAGEMENT_CLIENT_FOLDER");
 
             using (Process process = Process.Start(start))
             {
                 process.WaitForExit();
-                log = File.ReadAllText(Path.Combine(runFolder, "Logs", "SelfUpdater.exe.log"));
+                log = File.ReadAllText(Path.Combine(logs, "SelfUpdater.exe.log"));
                 return process.ExitCode;
             }
         }
