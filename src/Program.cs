@@ -141,6 +141,10 @@ namespace SelfUpdater
                     {
                         log.Log("Exception thrown: {0}\r\n", ex.Message);
                     }
+                    finally
+                    {
+                        downloaderPro.Dispose();
+                    }
 
                     // STEP 2...
                     // Setup the process needed to check if files need to be updated...
@@ -177,8 +181,6 @@ namespace SelfUpdater
                         if (updaterPro.ExitCode == 5)
                         {
                             log.Log("PidUpdater program has indicated that we should exit.\r\n");
-                            // The outer finally-free return leaves the Process objects undisposed.
-                            // Each round creates new Process objects and never disposes them.
                             return 5;
                         }
 
@@ -199,6 +201,10 @@ namespace SelfUpdater
                         // Clearing here also undoes a success from earlier in this round, because
                         // PidUpdater is the only step that sets the flag.
                         exitLoop = false;
+                    }
+                    finally
+                    {
+                        updaterPro.Dispose();
                     }
 
                     // STEP 3...
@@ -238,6 +244,10 @@ namespace SelfUpdater
                     catch (System.Exception ex)
                     {
                         log.Log("Exception thrown: {0}\r\n", ex.Message);
+                    }
+                    finally
+                    {
+                        downloaderPro.Dispose();
                     }
 
                     // STEP 4...
@@ -292,6 +302,10 @@ namespace SelfUpdater
                         log.Log("Exception thrown: {0}\r\n", ex.Message);
                         exitLoop = false;
                     }
+                    finally
+                    {
+                        updaterPro.Dispose();
+                    }
 
                     // STEP 5...
                     // Setup the process needed to upload [a/v] the file...
@@ -333,6 +347,10 @@ namespace SelfUpdater
 
                         // We need to get out if there is a problem uploading the new versions...
                         return -1;
+                    }
+                    finally
+                    {
+                        downloaderPro.Dispose();
                     }
                 }
 
