@@ -80,19 +80,18 @@ namespace SelfUpdater
                 }
 
                 // Now we can continue until the PidUpdater.exe says to exit or is done...
-                bool    exitLoop = true;
+                bool    keepLooping = true;
                 int     maxCallLoops = 5;
                 int     callLoops = 0;
 
-                // exitLoop is really a "keep going" flag: it starts true so the first round runs,
-                // is cleared at the top of each round, and is set again only when a PidUpdater run
-                // exits with 0. The loop stops after a round with no success or once callLoops
-                // reaches 5.
-                while (exitLoop && callLoops < maxCallLoops)
+                // keepLooping starts true so the first round runs, is cleared at the top of each
+                // round, and is set again only when a PidUpdater run exits with 0. The loop stops
+                // after a round with no success or once callLoops reaches 5.
+                while (keepLooping && callLoops < maxCallLoops)
                 {
                     log.Log(false, "\r\n");
 
-                    exitLoop = false;
+                    keepLooping = false;
 
                     // STEP 1...
                     // Setup the process needed to download [a/v] the file...
@@ -188,7 +187,7 @@ namespace SelfUpdater
                         if (updaterPro.ExitCode == 0)
                         {
                             log.Log("PidUpdater program has successfully updated the system.\r\n");
-                            exitLoop = true;
+                            keepLooping = true;
                             // callLoops counts successful PidUpdater runs, not rounds. A round
                             // with two successes adds 2, so the five-run limit can be reached
                             // after three rounds (2 + 2 + 1).
@@ -200,7 +199,7 @@ namespace SelfUpdater
                         log.Log("Exception thrown: {0}\r\n", ex.Message);
                         // Clearing here also undoes a success from earlier in this round, because
                         // PidUpdater is the only step that sets the flag.
-                        exitLoop = false;
+                        keepLooping = false;
                     }
                     finally
                     {
@@ -290,8 +289,8 @@ namespace SelfUpdater
                         if (updaterPro.ExitCode == 0)
                         {
                             log.Log("PidUpdater program has successfully updated the system.\r\n");
-                            exitLoop = true;
-                            // If only this second PidUpdater run fails, exitLoop is still true
+                            keepLooping = true;
+                            // If only this second PidUpdater run fails, keepLooping is still true
                             // from the first run and the loop goes on. A round ends the loop only
                             // when both runs fail or throw.
                             callLoops++;
@@ -300,7 +299,7 @@ namespace SelfUpdater
                     catch (System.Exception ex)
                     {
                         log.Log("Exception thrown: {0}\r\n", ex.Message);
-                        exitLoop = false;
+                        keepLooping = false;
                     }
                     finally
                     {
